@@ -265,6 +265,12 @@ namespace WinRT.SelviLioVtableClasses
 #pragma warning restore
 namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
 {
+  internal static class NativeMethods
+  {
+    [global::System.Runtime.InteropServices.DllImport("Microsoft.WindowsAppRuntime.dll", CharSet = global::System.Runtime.InteropServices.CharSet.Unicode, ExactSpelling = true)]
+    internal static extern int WindowsAppRuntime_EnsureIsLoaded();
+  }
+
   internal class AutoInitialize
   {
     /// <summary>
@@ -287,7 +293,7 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
       // The variable is set before the load call so it is already in the process environment when
       // the call runs. Both values come from this process, so nothing outside it needs to set
       // them.
-      System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", global::System.AppContext.BaseDirectory);
+      global::System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", global::System.AppContext.BaseDirectory);
       global::Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common.NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
     }
   }
@@ -338,7 +344,6 @@ namespace SelviLio
             }
         }
         [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2605")]
-        [global::System.Diagnostics.DebuggerNonUserCode]
         private global::SelviLio.SelviLio_XamlTypeInfo.XamlMetaDataProvider __appProvider;
 
         /// <summary>
