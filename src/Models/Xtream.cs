@@ -144,4 +144,118 @@ public sealed class Episode
     [JsonIgnore] public string Season { get; set; } = "";
     [JsonIgnore] public string EpLabel => $"S{Season}E{EpisodeNum}";
     [JsonIgnore] public string Display => $"S{Season}E{EpisodeNum}  {Title}".Trim();
+    /// <summary>The row itself, carried by its download button's Tag.</summary>
+    [JsonIgnore] public Episode Self => this;
+    /// <summary>
+    /// Follows the row's download button: a finished download plays offline, one in the queue
+    /// opens Downloads, else the episode is queued.
+    /// </summary>
+    [JsonIgnore] public string DlLabel => SelviLio.Services.AppState.Downloads.Find(StreamUrl) switch
+    {
+        null => "Download episode",
+        { IsDone: true } => "Play offline",
+        _ => "In Downloads",
+    };
+    [JsonIgnore] public string DlGlyph => SelviLio.Services.AppState.Downloads.Find(StreamUrl)?.IsDone == true ? "\uE73E" : "\uE896";
+    [JsonIgnore] public double ProgressPct => SelviLio.Services.SettingsStore.Progress(StreamUrl ?? "") * 100;
+    [JsonIgnore] public Visibility ProgressVis => ProgressPct > 0 ? Visibility.Visible : Visibility.Collapsed;
+    [JsonIgnore] public Visibility WatchedVis => SelviLio.Services.SettingsStore.Finished(StreamUrl ?? "") ? Visibility.Visible : Visibility.Collapsed;
+}
+
+public sealed class VodItem
+{
+    [JsonPropertyName("stream_id")] public int StreamId { get; set; }
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("stream_icon")] public string? Cover { get; set; }
+    [JsonPropertyName("category_id")] public string? CategoryId { get; set; }
+    [JsonPropertyName("rating")] public string Rating { get; set; } = "";
+    [JsonPropertyName("container_extension")] public string? Ext { get; set; }
+    /// <summary>
+    /// Set from the list, and kept in the catalogue's disk cache like Channel.StreamUrl.
+    /// </summary>
+    public string? StreamUrl { get; set; }
+
+    [JsonIgnore] public ImageSource? CoverImage => SafeImage.From(Cover);
+    [JsonIgnore] public ImageSource? LogoImage => CoverImage;
+    [JsonIgnore] public string RatingText => SelviLio.Services.Ratings.Badge(Rating);
+    [JsonIgnore] public Visibility RatingVis => RatingText.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+    [JsonIgnore] public double ProgressPct => SelviLio.Services.SettingsStore.Progress(StreamUrl ?? "") * 100;
+    [JsonIgnore] public Visibility ProgressVis => ProgressPct > 0 ? Visibility.Visible : Visibility.Collapsed;
+    [JsonIgnore] public Visibility WatchedVis => SelviLio.Services.SettingsStore.Finished(StreamUrl ?? "") ? Visibility.Visible : Visibility.Collapsed;
+}
+
+public sealed class SeriesItem
+{
+    [JsonPropertyName("series_id")] public int SeriesId { get; set; }
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("cover")] public string? Cover { get; set; }
+    [JsonPropertyName("plot")] public string? Plot { get; set; }
+    [JsonPropertyName("rating")] public string Rating { get; set; } = "";
+    [JsonPropertyName("category_id")] public string? CategoryId { get; set; }
+
+    [JsonIgnore] public ImageSource? CoverImage => SafeImage.From(Cover);
+    [JsonIgnore] public string RatingText => SelviLio.Services.Ratings.Badge(Rating);
+    [JsonIgnore] public Visibility RatingVis => RatingText.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+}
+
+/// <summary>The "info" object of get_vod_info.</summary>
+public sealed class VodInfo
+{
+    /// <summary>
+    /// Panels send backdrop_path as an array of URLs (some as one string), so it is kept raw like
+    /// Episode.InfoRaw and the first URL is read from it.
+    /// </summary>
+    [JsonPropertyName("backdrop_path")] public System.Text.Json.JsonElement? BackdropRaw { get; set; }
+    [JsonPropertyName("movie_image")] public string? Poster { get; set; }
+    [JsonPropertyName("releasedate")] public string? ReleaseDate { get; set; }
+    [JsonPropertyName("duration")] public string? Duration { get; set; }
+    [JsonPropertyName("genre")] public string? Genre { get; set; }
+    [JsonPropertyName("rating")] public string Rating { get; set; } = "";
+    [JsonPropertyName("plot")] public string? Plot { get; set; }
+    [JsonPropertyName("description")] public string? Description { get; set; }
+    [JsonPropertyName("director")] public string? Director { get; set; }
+    [JsonPropertyName("cast")] public string? Cast { get; set; }
+    [JsonPropertyName("youtube_trailer")] public string? Trailer { get; set; }
+
+    [JsonIgnore] public string? Backdrop => XtreamJson.FirstUrl(BackdropRaw);
+    [JsonIgnore] public string Year => XtreamJson.Year(ReleaseDate);
+    /// <summary>The plot, else the description; "" when the panel sent neither.</summary>
+    [JsonIgnore] public string PlotText => (string.IsNullOrWhiteSpace(Plot) ? Description ?? "" : Plot).Trim();
+}
+
+/// <summary>The "movie_data" object of get_vod_info; nothing reads it yet.</summary>
+public sealed class VodMovieData
+{
+}
+
+/// <summary>The "info" object of get_series_info.</summary>
+public sealed class SeriesMeta
+{
+    [JsonPropertyName("backdrop_path")] public System.Text.Json.JsonElement? BackdropRaw { get; set; }
+    [JsonPropertyName("cover")] public string? Cover { get; set; }
+    [JsonPropertyName("plot")] public string? Plot { get; set; }
+    [JsonPropertyName("releaseDate")] public string? ReleaseDate { get; set; }
+    [JsonPropertyName("genre")] public string? Genre { get; set; }
+    [JsonPropertyName("rating")] public string Rating { get; set; } = "";
+    [JsonPropertyName("director")] public string? Director { get; set; }
+    [JsonPropertyName("cast")] public string? Cast { get; set; }
+
+    [JsonIgnore] public string? Backdrop => XtreamJson.FirstUrl(BackdropRaw);
+    [JsonIgnore] public string Year => XtreamJson.Year(ReleaseDate);
+}
+
+internal static class XtreamJson
+{
+    /// <summary>The first URL of an array of URLs, or the string itself; null for other shapes.</summary>
+    public static string? FirstUrl(System.Text.Json.JsonElement? raw) => raw switch
+    {
+        { ValueKind: System.Text.Json.JsonValueKind.String } s => s.GetString(),
+        { ValueKind: System.Text.Json.JsonValueKind.Array } a => a.EnumerateArray()
+            .Where(x => x.ValueKind == System.Text.Json.JsonValueKind.String)
+            .Select(x => x.GetString()).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)),
+        _ => null,
+    };
+
+    /// <summary>"2019-04-24" gives "2019"; a blank date gives "".</summary>
+    public static string Year(string? date) => (date ?? "").Trim() is { Length: >= 4 } d ? d[..4] : (date ?? "").Trim();
 }

@@ -74,7 +74,7 @@ public sealed partial class MoviesPage : Page
 
     private async void OrderBy_Click(object sender, RoutedEventArgs e)
     {
-        var key = await OrderByDialog.ShowAsync(XamlRoot, SettingsStore.Current.SortMovies, isVod: true);
+        var key = await OrderByDialog.ShowAsync(XamlRoot, SettingsStore.Current.SortMovies, allowRating: true);
         if (key is null) return;
         SettingsStore.Current.SortMovies = key; SettingsStore.Save();
         CategoryList_SelectionChanged(this, null!);

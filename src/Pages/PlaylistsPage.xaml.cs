@@ -317,7 +317,7 @@ public sealed partial class PlaylistsPage : Page
         }
         // Only these three issue kinds turn the header into a warning; other diagnoses appear only
         // as a neutral note.
-        bool partial = diag != null && diag.Kind is ProviderIssue.AuthFailed or ProviderIssue.NotXtream or ProviderIssue.NoResponse;
+        bool partial = diag != null && diag.Kind is ProviderIssue.Unauthorized or ProviderIssue.RawM3u or ProviderIssue.Offline;
 
         panel.Children.Remove(loading);
 

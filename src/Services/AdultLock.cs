@@ -7,6 +7,8 @@ namespace SelviLio.Services;
 public static class AdultLock
 {
     public static bool Unlocked { get; private set; }
+    /// <summary>Ends the session unlock, as when another provider is loaded.</summary>
+    public static void Relock() => Unlocked = false;
     public static bool Locked => !Unlocked && SettingsStore.Current.ParentalEnabled
         && !string.IsNullOrEmpty(SettingsStore.Current.ParentalPin);
 

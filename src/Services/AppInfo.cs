@@ -3,18 +3,8 @@ namespace SelviLio.Services;
 public static class AppInfo
 {
     public const string Version = "1.0.52";
+    /// <summary>"store" for the app-store build, "site" for the website installer; this is the site build.</summary>
+    public const string Distribution = "site";
+    public static bool IsStore => Distribution == "store";
 }
 
-/// <summary>
-/// Numeric values are explicit so stored or compared codes keep their meaning.
-/// </summary>
-public enum ProviderIssue
-{
-    Active = 0,
-    StreamOnly = 1,
-    Expired = 2,
-    Unauthorized = 3,
-    Offline = 4,
-    RawM3u = 5,
-    NoProvider = 6,
-}

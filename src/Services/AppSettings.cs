@@ -72,4 +72,25 @@ public sealed class AppSettings
     // ─── Auto-Update ───
     /// <summary>Check for updates on startup.</summary>
     public bool AutoUpdateCheck { get; set; } = true;
+
+    /// <summary>Full UI; off is the simple viewer mode.</summary>
+    public bool AdvancedUi { get; set; }
+    /// <summary>The device's last short code from the server, shown before the next check answers.</summary>
+    public string? KnownShortCode { get; set; }
+    /// <summary>Title length in ms beside each Resume row, same keys.</summary>
+    public Dictionary<string, long> ResumeLen { get; set; } = new();
+    /// <summary>Stream identities of titles played to the end, least recent first.</summary>
+    public List<string> Watched { get; set; } = new();
+    /// <summary>Minimum rating chip per section: 0 (none), 7 or 8.</summary>
+    public int MinRatingMovies { get; set; }
+    public int MinRatingSeries { get; set; }
+
+    // ─── Favourites backup ───
+    /// <summary>1 on, 0 off, -1 unknown (the server is asked).</summary>
+    public int FavBackup { get; set; } = -1;
+    public bool FavBackupHintShown { get; set; }
+    /// <summary>Playlist ids whose local favourites the server has not received yet.</summary>
+    public List<long> FavBackupPending { get; set; } = new();
+    /// <summary>Unix seconds of the last good sync.</summary>
+    public long FavBackupLastSync { get; set; }
 }

@@ -148,6 +148,10 @@ public sealed class CatalogService
         catch { }
     }
 
+    /// <summary>One movie category fetched on its own, for a category the full list left empty.</summary>
+    public Task<List<VodItem>> MovieCategoryAsync(Provider p, string categoryId) =>
+        _api.GetVodAsync(p, categoryId);
+
     /// <summary>Kick off a background load of ALL three catalogs (channels,
     /// movies, series) from disk/network. Safe to call repeatedly — each
     /// getter no-ops once its list is in memory.</summary>

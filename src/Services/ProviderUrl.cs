@@ -47,6 +47,21 @@ public static class ProviderUrl
         return $"{portal}/{kind}/{p.Username}/{p.Password}/{m.Groups[2].Value}";
     }
 
+    /// <summary>
+    /// A title's identity whatever host or credentials it was opened with: "movie:77" for
+    /// <c>http://h/movie/u/p/77.mkv</c>. The extension is left out, so .ts and .m3u8 of one channel
+    /// agree. Null for any other shape.
+    /// </summary>
+    public static string? StreamIdentity(string? url)
+    {
+        if (string.IsNullOrEmpty(url)) return null;
+        var m = XtreamStream.Match(url.Trim());
+        if (!m.Success) return null;
+        var id = m.Groups[2].Value;
+        var dot = id.IndexOf('.');
+        return m.Groups[1].Value.ToLowerInvariant() + ":" + (dot > 0 ? id[..dot] : id);
+    }
+
     // The media paths the app plays: live, movie and series.
     private static readonly Regex XtreamStream =
         new(@"^https?://[^/]+/(live|movie|series)/[^/]+/[^/]+/([^/?]+)$", RegexOptions.IgnoreCase);
