@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// The app keeps its state in statics (AppState, SettingsStore.Current), so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SelviLio.Tests;
 
 /// <summary>
