@@ -17,8 +17,9 @@ public sealed partial class UpdateBanner : UserControl
     public UpdateBanner()
     {
         InitializeComponent();
-        // Checks once per load; any failure leaves the banner collapsed.
-        Loaded += async (_, _) => await CheckAsync();
+        // Checks once per load when updates are checked at all; any failure leaves the banner
+        // collapsed.
+        Loaded += async (_, _) => { if (SettingsStore.Current.AutoUpdateCheck) await CheckAsync(); };
     }
 
     private async Task CheckAsync()
@@ -27,8 +28,8 @@ public sealed partial class UpdateBanner : UserControl
         {
             var (latest, _) = await AppState.Api.GetLatestWindowsVersionAsync();
             if (string.IsNullOrEmpty(latest)) return;
-            // Compared against the fixed running version "1.0.68".
-            if (!AppUpdater.IsNewer(latest, "1.0.68")) return;
+            // Compared against the running version.
+            if (!AppUpdater.IsNewer(latest, AppInfo.Version)) return;
             // Honour a prior "Not now" for this exact version.
             if (AppUpdater.DismissedVersion == latest) return;
             _pending = latest;

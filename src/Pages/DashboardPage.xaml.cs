@@ -21,7 +21,7 @@ public sealed partial class DashboardPage : Page
     public DashboardPage()
     {
         InitializeComponent();
-        VersionLabel.Text = "v1.0.79";
+        VersionLabel.Text = "v" + AppInfo.Version;
         BtnTryAdvanced.Visibility = SettingsStore.Current.AdvancedUi
             ? Visibility.Collapsed : Visibility.Visible;
 

@@ -1,0 +1,152 @@
+using System.Runtime.InteropServices.WindowsRuntime;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Media.Imaging;
+using SelviLio.Models;
+using SelviLio.Pages;
+using SelviLio.Services;
+using Windows.Storage.Streams;
+
+namespace SelviLio;
+
+/// <summary>
+/// The one window: the activation gate over a content frame that hosts the pages. At start it asks
+/// the account backend about this device; only an active or trial answer opens the home screen.
+/// </summary>
+public sealed partial class MainWindow : Window
+{
+    // Section keys that pages pass to NavigateContent, for the pages in this build.
+    private static readonly Dictionary<string, Type> Sections = new()
+    {
+        ["playlists"] = typeof(PlaylistsPage),
+    };
+
+    private readonly DispatcherTimer _poll = new();
+    private DateTime _codeShownAt;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        Title = "SelviLio";
+        _poll.Tick += async (_, _) => { _poll.Stop(); await CheckAsync(); };
+        _ = CheckAsync();
+    }
+
+    /// <summary>The licence gate: only a server answer of "active" or "trial" lets the user in.</summary>
+    internal static bool Unlocks(DeviceCheckResponse? r) => r?.Status is "active" or "trial";
+
+    /// <summary>
+    /// Takes a device-check answer into AppState: the device's code, web PIN, pages, status and
+    /// expiry; the provider only when the answer unlocks the app. Returns whether it does.
+    /// </summary>
+    internal static bool Admit(DeviceCheckResponse? r)
+    {
+        if (r == null) return false;
+        if (!string.IsNullOrEmpty(r.ShortCode)) AppState.ShortCode = r.ShortCode;
+        AppState.WebPin = r.PairingPin;
+        AppState.ManageUrl = r.ManageUrl;
+        AppState.ProviderPanelUrl = r.ProviderPanelUrl;
+        AppState.AccountStatus = r.Status;
+        AppState.ExpiryDate = r.ExpiryDate;
+        AppState.HoursRemaining = r.HoursRemaining;
+        if (!Unlocks(r)) return false;
+        var old = AppState.Provider is { } p ? ProviderKey.For(p) : null;
+        AppState.Provider = r.Provider;
+        // Another playlist: the lists in memory belong to the old one.
+        if (old != (AppState.Provider is { } n ? ProviderKey.For(n) : null)) AppState.Catalog.Clear();
+        return true;
+    }
+
+    // Asks the server, then opens home or shows the activation view; the view polls until the
+    // answer unlocks.
+    private async Task CheckAsync()
+    {
+        var r = await AppState.Api.CheckDeviceAsync();
+        if (Admit(r)) ShowHome();
+        else await ShowActivationAsync(r);
+    }
+
+    private async Task ShowActivationAsync(DeviceCheckResponse? r)
+    {
+        if (_codeShownAt == default) _codeShownAt = DateTime.UtcNow;
+        ActivationView.Visibility = Visibility.Visible;
+        Checking.IsActive = false;
+        CodeText.Text = AppState.ShortCode ?? DeviceIdentity.ShortCode();
+        GateStatus.Text = r == null
+            ? AppState.Api.LastCheckError ?? "The activation server did not answer."
+            : "Status: " + r.Status;
+        QrImage.Source = string.IsNullOrEmpty(AppState.ManageUrl) ? null : await PngAsync(QrHelper.PngBytes(AppState.ManageUrl));
+        _poll.Interval = ActivationPoll.Interval(DateTime.UtcNow - _codeShownAt);
+        _poll.Start();
+    }
+
+    private static async Task<BitmapImage> PngAsync(byte[] png)
+    {
+        var bmp = new BitmapImage();
+        using var stream = new InMemoryRandomAccessStream();
+        await stream.WriteAsync(png.AsBuffer());
+        stream.Seek(0);
+        await bmp.SetSourceAsync(stream);
+        return bmp;
+    }
+
+    private void ShowHome()
+    {
+        _poll.Stop();
+        _codeShownAt = default;
+        ActivationView.Visibility = Visibility.Collapsed;
+        ContentFrame.Navigate(typeof(DashboardPage));
+        ContentFrame.BackStack.Clear();
+    }
+
+    public void NavigateContent(string key)
+    {
+        if (Sections.TryGetValue(key, out var page)) ContentFrame.Navigate(page);
+    }
+
+    /// <summary>The previous page, else home.</summary>
+    public void GoBack()
+    {
+        if (ContentFrame.CanGoBack) ContentFrame.GoBack();
+        else ShowHome();
+    }
+
+    /// <summary>Runs the device check again to refresh the code, web PIN and account fields.</summary>
+    public async Task RefreshPairingAsync()
+    {
+        var r = await AppState.Api.CheckDeviceAsync();
+        if (r == null) return;
+        if (!Admit(r)) await ShowActivationAsync(r);
+    }
+
+    /// <summary>After a playlist change on the account: takes the server's active playlist and
+    /// shows the home screen again.</summary>
+    public void ReloadActiveProvider() => _ = CheckAsync();
+
+    public async Task OpenManageWebAsync()
+    {
+        if (Uri.TryCreate(AppState.ManageUrl, UriKind.Absolute, out var u))
+            await Windows.System.Launcher.LaunchUriAsync(u);
+    }
+
+    public void ToggleTheme()
+    {
+        if (Content is FrameworkElement root)
+            root.RequestedTheme = root.ActualTheme == ElementTheme.Dark ? ElementTheme.Light : ElementTheme.Dark;
+    }
+
+    /// <summary>Simple viewer mode off or on; the home screen is built again to match.</summary>
+    public void SetAdvancedUi(bool on)
+    {
+        SettingsStore.Current.AdvancedUi = on;
+        SettingsStore.Save();
+        if (ActivationView.Visibility == Visibility.Collapsed) ShowHome();
+    }
+
+    /// <summary>Raises the window when a second launch hands its activation here.</summary>
+    public void BringToFront()
+    {
+        if (AppWindow.Presenter is OverlappedPresenter { State: OverlappedPresenterState.Minimized } p) p.Restore();
+        Activate();
+    }
+}
