@@ -17,7 +17,10 @@ internal static class TestData
     [ModuleInitializer]
     internal static void UseTemporaryDataFolder()
     {
-        Directory.CreateDirectory(Root);
+        // .NET gives "" for a special folder that does not exist yet, which would turn the app's data
+        // paths relative to the working folder.
+        Directory.CreateDirectory(Path.Combine(Root, "data", "SelviLio"));
+        Directory.CreateDirectory(Path.Combine(Root, "Videos"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
