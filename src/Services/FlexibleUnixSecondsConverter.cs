@@ -30,7 +30,10 @@ public sealed class FlexibleUnixSecondsConverter : JsonConverter<long?> {
         return DateTimeOffset.TryParse(
             s, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var dto)
             ? dto.ToUnixTimeSeconds() : null;
-      default: return null;
+      default:
+        // An array or object is stepped over whole, so the reader ends on its last token.
+        reader.Skip();
+        return null;
     }
   }
   public override void Write(Utf8JsonWriter writer, long? value, JsonSerializerOptions o) {

@@ -47,6 +47,18 @@ public class LenientJsonTests
     }
 
     [Fact]
+    public void FlexibleString_writes_a_fraction_with_a_point_in_any_culture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        try
+        {
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            Assert.Equal("7.5", Read<VodItem>("{'rating':7.5}").Rating);
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
     public void Vod_and_series_info_read_backdrop_arrays_and_odd_fields()
     {
         var vod = Read<VodInfoResponse>("{'info':{'backdrop_path':['','http://i/b1.jpg','http://i/b2.jpg']," +
@@ -86,6 +98,7 @@ public class LenientJsonTests
     [InlineData("'soon'", null)]
     [InlineData("null", null)]
     [InlineData("true", null)]
+    [InlineData("[1]", null)]
     public void ExpiryDate_reads_unix_seconds_from_numbers_and_dates(string value, long? expected)
     {
         var r = Read<DeviceCheckResponse>($"{{'expiry_date':{value},'status':'ok'}}");
