@@ -8,7 +8,8 @@ namespace SelviLio.Services;
 /// </summary>
 public static class CrashReporter
 {
-    private const string Url = "https://crash-reports.example/api/crash-report";
+    /// <summary>The crash-report endpoint; settable so a try or a test can point it elsewhere.</summary>
+    public static string Url { get; set; } = "https://crash-reports.example/api/crash-report";
     private static string Dir => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SelviLio");
     private static string LogPath => Path.Combine(Dir, "crash.log");

@@ -16,6 +16,8 @@ public static class FavoritesBackup
     private static bool _started;
     private static CancellationTokenSource? _debounce;
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
+    /// <summary>The favourites-backup backend, without a trailing slash.</summary>
+    public static string BaseUrl { get; set; } = "https://media-backend.example";
 
     public static async void Start()
     {
@@ -238,7 +240,7 @@ public static class FavoritesBackup
     {
         try
         {
-            var req = new HttpRequestMessage(m, "https://media-backend.example" + path);
+            var req = new HttpRequestMessage(m, BaseUrl + path);
             req.Headers.Authorization = new("Bearer", token);
             if (body != null) req.Content = JsonContent.Create(body);
             return await Http.SendAsync(req);
