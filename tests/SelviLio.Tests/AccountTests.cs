@@ -48,6 +48,8 @@ public class AccountTests
 
         Assert.Equal((true, null), await Api.MyDeleteAsync(t, xt.Id));
         Assert.Equal("Raw", Assert.Single((await Api.MyGetPlaylistsAsync(t))!).Name);
+        var slots = (await Api.GetPlaylistsAsync())!;   // the device's view of the same account
+        Assert.Equal((1, 2, "Raw", true), (slots.SlotsUsed, slots.SlotsMax, slots.Playlists[0].Name, slots.Playlists[0].IsActive));
 
         // The errors the page shows are the server's own.
         Assert.Equal((false, "Name is required."), await Api.MyCreateAsync(t, new { type = "m3u", name = " ", m3u_url = "http://x.test/a.m3u" }));

@@ -91,5 +91,9 @@ internal sealed class Fault : IDisposable
         _app.StartAsync().GetAwaiter().GetResult();
     }
 
-    public void Dispose() => _app.StopAsync().GetAwaiter().GetResult();
+    public void Dispose()
+    {
+        _app.StopAsync().GetAwaiter().GetResult();
+        ((IDisposable)_app).Dispose();
+    }
 }
