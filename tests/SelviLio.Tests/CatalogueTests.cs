@@ -66,7 +66,10 @@ public class CatalogueTests
         Assert.Equal("● LIVE", guide[1].TagText);
         Assert.Equal("Now|Next", string.Join("|", (await Api.GetShortEpgAsync(s.Provider, 11)).Select(e => e.Title)));
 
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("fi-FI");   // time separator "."
         var url = FentelinApi.TimeshiftUrl(s.Provider, 11, guide[0].Start!.Value, guide[0].Stop!.Value);
+        System.Globalization.CultureInfo.CurrentCulture = culture;
         var start = guide[0].Start!.Value.LocalDateTime.ToString("yyyy-MM-dd:HH-mm", System.Globalization.CultureInfo.InvariantCulture);
         Assert.Equal($"{s.Url}/timeshift/u1/p1/60/{start}/11.ts", url);
         using var http = new HttpClient();
