@@ -23,6 +23,7 @@ public sealed partial class MainWindow : Window
 
     private readonly DispatcherTimer _poll = new();
     private DateTime _codeShownAt;
+    private string? _qrUrl;   // the manage URL the QR image shows
 
     public MainWindow()
     {
@@ -75,7 +76,11 @@ public sealed partial class MainWindow : Window
         GateStatus.Text = r == null
             ? AppState.Api.LastCheckError ?? "The activation server did not answer."
             : "Status: " + r.Status;
-        QrImage.Source = string.IsNullOrEmpty(AppState.ManageUrl) ? null : await PngAsync(QrHelper.PngBytes(AppState.ManageUrl));
+        if (_qrUrl != AppState.ManageUrl)
+        {
+            _qrUrl = AppState.ManageUrl;
+            QrImage.Source = string.IsNullOrEmpty(_qrUrl) ? null : await PngAsync(QrHelper.PngBytes(_qrUrl));
+        }
         _poll.Interval = ActivationPoll.Interval(DateTime.UtcNow - _codeShownAt);
         _poll.Start();
     }

@@ -63,8 +63,6 @@ public sealed class DownloadService
         if (_jobs.Any(j => j.State == DlState.Queued)) Pump();
     }
 
-    public IReadOnlyList<DownloadJob> Jobs { get { lock (_gate) return _jobs.ToList(); } }
-
     /// <summary>Jobs not finished or failed yet.</summary>
     public int ActiveCount { get { lock (_gate) return _jobs.Count(j => j.State is not (DlState.Done or DlState.Failed)); } }
 

@@ -64,7 +64,8 @@ public class DownloadServiceTests
         svc.AddMovie(new VodItem { Name = "No url" });
         var job = svc.Find(url)!;
         await Until(() => job.IsDone);
-        Assert.Equal((1, 0, 100.0, DlState.Done), (svc.Jobs.Count, svc.ActiveCount, job.Pct, job.State));
+        Assert.Equal((0, 100.0, DlState.Done), (svc.ActiveCount, job.Pct, job.State));
+        Assert.Single(System.Text.Json.JsonSerializer.Deserialize<List<DownloadJob>>(File.ReadAllText(Path.Combine(dir, "downloads.json")))!);
         Assert.Equal(Path.Combine(dir, "out", "Film_ One_.mkv"), job.Path);
         Assert.Equal(Body, File.ReadAllBytes(job.Path));
         Assert.Null(svc.Find(server.Url("/movie/u/p/8.mkv")));
