@@ -109,6 +109,49 @@ public sealed partial class MainWindow : Window
         if (Sections.TryGetValue(key, out var page)) ContentFrame.Navigate(page);
     }
 
+    /// <summary>Plays one title (a channel, movie, catch-up, recording or downloaded file).</summary>
+    public void PlayUrl(string url, string title)
+    {
+        AppState.CurrentEpisodes = null;
+        ContentFrame.Navigate(typeof(PlayerPage), new PlayerPage.Request(url, title));
+    }
+
+    /// <summary>Plays episode <paramref name="index"/> of <paramref name="queue"/>; the player moves
+    /// through the rest of the queue.</summary>
+    public void PlaySeries(List<Episode> queue, int index, string seriesName, string? seriesId = null, string? cover = null)
+    {
+        AppState.CurrentEpisodes = queue;
+        AppState.CurrentEpisodeIndex = index;
+        AppState.CurrentSeriesName = seriesName;
+        AppState.CurrentSeriesId = seriesId;
+        AppState.CurrentSeriesCover = cover;
+        ContentFrame.Navigate(typeof(PlayerPage), new PlayerPage.Request(queue[index].StreamUrl, PlayerPage.EpisodeTitle(seriesName, queue[index])));
+    }
+
+    /// <summary>A saved episode row of Favourites or Recents: its series continues where it was left;
+    /// a row that cannot be matched plays its own URL.</summary>
+    public async void PlaySavedEpisode(UserItem item)
+    {
+        var (queue, index) = await SavedEpisodeAsync(item, AppState.Provider);
+        if (queue == null) { PlayUrl(item.Url, item.Name); return; }
+        var cut = item.Name.LastIndexOf(" - S", StringComparison.Ordinal);
+        PlaySeries(queue, index, cut > 0 ? item.Name[..cut] : item.Name, item.SeriesId, item.Cover);
+    }
+
+    /// <summary>The series of a saved episode row and the episode to play: the row is re-pointed at
+    /// the current provider and found among the series' episodes, then SettingsStore.ContinueIndex
+    /// decides. No queue when the row cannot be matched.</summary>
+    internal static async Task<(List<Episode>? Queue, int Index)> SavedEpisodeAsync(UserItem item, Provider? p)
+    {
+        if (p == null || !int.TryParse(item.SeriesId, out var seriesId)) return (null, 0);
+        var id = ProviderUrl.StreamIdentity(ProviderUrl.RebindToProvider(item.Url, p));
+        if (id == null) return (null, 0);
+        var eps = await AppState.Api.GetEpisodesAsync(p, seriesId);
+        var saved = eps.FindIndex(ep => ProviderUrl.StreamIdentity(ep.StreamUrl) == id);
+        if (saved < 0) return (null, 0);
+        return (eps, SettingsStore.ContinueIndex(eps.Select(ep => ep.StreamUrl).ToList(), saved));
+    }
+
     /// <summary>The previous page, else home.</summary>
     public void GoBack()
     {
