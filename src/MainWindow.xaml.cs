@@ -19,6 +19,10 @@ public sealed partial class MainWindow : Window
     private static readonly Dictionary<string, Type> Sections = new()
     {
         ["playlists"] = typeof(PlaylistsPage),
+        ["recent"] = typeof(RecentsPage),
+        ["guide"] = typeof(GuidePage),
+        ["catchup"] = typeof(GuidePage),   // catch-up lives in the guide
+        ["recordings"] = typeof(RecordingsPage),
     };
 
     private readonly DispatcherTimer _poll = new();
