@@ -19,11 +19,14 @@ public sealed partial class MainWindow : Window
     private static readonly Dictionary<string, Type> Sections = new()
     {
         ["playlists"] = typeof(PlaylistsPage),
+        ["live"] = typeof(LivePage),
+        ["multiview"] = typeof(MultiViewPage),
     };
 
     private readonly DispatcherTimer _poll = new();
     private DateTime _codeShownAt;
     private string? _qrUrl;   // the manage URL the QR image shows
+    private bool _started;    // home has been opened once in this run
 
     public MainWindow()
     {
@@ -35,6 +38,11 @@ public sealed partial class MainWindow : Window
 
     /// <summary>The licence gate: only a server answer of "active" or "trial" lets the user in.</summary>
     internal static bool Unlocks(DeviceCheckResponse? r) => r?.Status is "active" or "trial";
+
+    /// <summary>The channel that plays when the gate first opens home: the last one watched, when
+    /// AutoPlayLast is on and one is saved; else null.</summary>
+    internal static (string Url, string Name)? StartChannel(AppSettings s) =>
+        s.AutoPlayLast && !string.IsNullOrEmpty(s.LastChannelUrl) ? (s.LastChannelUrl, s.LastChannelName ?? "") : null;
 
     /// <summary>
     /// Takes a device-check answer into AppState: the device's code, web PIN, pages, status and
@@ -63,7 +71,13 @@ public sealed partial class MainWindow : Window
     private async Task CheckAsync()
     {
         var r = await AppState.Api.CheckDeviceAsync();
-        if (Admit(r)) ShowHome();
+        if (Admit(r))
+        {
+            ShowHome();
+            // Only the first opening of home in this run resumes the last channel.
+            if (!_started && StartChannel(SettingsStore.Current) is { } ch) PlayUrl(SettingsStore.ResolveStreamUrl(ch.Url), ch.Name);
+            _started = true;
+        }
         else await ShowActivationAsync(r);
     }
 
