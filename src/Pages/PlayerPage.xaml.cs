@@ -93,7 +93,7 @@ public sealed partial class PlayerPage : Page
     private void Video_Initialized(object? sender, InitializedEventArgs e)
     {
         if (_vlc != null) return;
-        _vlc = new LibVLC(e.SwapChainOptions.Append("--no-video-title-show").ToArray());
+        _vlc = new LibVLC([.. e.SwapChainOptions, "--no-video-title-show"]);
         _mp = new MediaPlayer(_vlc) { EnableHardwareDecoding = SettingsStore.Current.HwDecode };
         _mp.Volume = (int)VolumeSlider.Value;
         // LibVLC raises its events on its own threads; the page answers them on the UI thread.
