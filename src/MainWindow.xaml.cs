@@ -19,6 +19,7 @@ public sealed partial class MainWindow : Window
     private static readonly Dictionary<string, Type> Sections = new()
     {
         ["playlists"] = typeof(PlaylistsPage),
+        ["search"] = typeof(SearchPage),
     };
 
     private readonly DispatcherTimer _poll = new();
