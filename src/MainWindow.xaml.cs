@@ -19,6 +19,8 @@ public sealed partial class MainWindow : Window
     private static readonly Dictionary<string, Type> Sections = new()
     {
         ["playlists"] = typeof(PlaylistsPage),
+        ["movies"] = typeof(MoviesPage),
+        ["series"] = typeof(SeriesPage),
     };
 
     private readonly DispatcherTimer _poll = new();
