@@ -25,6 +25,10 @@ public sealed partial class MainWindow : Window
         ["guide"] = typeof(GuidePage),
         ["catchup"] = typeof(GuidePage),   // catch-up lives in the guide
         ["recordings"] = typeof(RecordingsPage),
+        ["movies"] = typeof(MoviesPage),
+        ["series"] = typeof(SeriesPage),
+        ["search"] = typeof(SearchPage),
+        ["favorites"] = typeof(FavoritesPage),
     };
 
     private readonly DispatcherTimer _poll = new();
