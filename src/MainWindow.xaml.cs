@@ -21,6 +21,7 @@ public sealed partial class MainWindow : Window
         ["playlists"] = typeof(PlaylistsPage),
         ["movies"] = typeof(MoviesPage),
         ["series"] = typeof(SeriesPage),
+        ["downloads"] = typeof(DownloadsPage),
     };
 
     private readonly DispatcherTimer _poll = new();

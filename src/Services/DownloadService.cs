@@ -21,6 +21,27 @@ public sealed class DownloadJob
 
     [JsonIgnore] public double Pct => Total > 0 ? Math.Min(100, Bytes * 100.0 / Total) : 0;
     [JsonIgnore] public bool IsDone => State == DlState.Done;
+
+    // The Downloads screen's row: the cover, the state as the movie page labels it, and the one
+    // action the state allows.
+    [JsonIgnore] public DownloadJob Self => this;
+    [JsonIgnore] public Microsoft.UI.Xaml.Media.ImageSource? CoverImage => SafeImage.From(Cover);
+    [JsonIgnore] public string StateText => State switch
+    {
+        DlState.Done => "Play offline",
+        DlState.Downloading => $"Downloading {Pct:0}%",
+        DlState.Paused => $"Paused {Pct:0}%",
+        DlState.Failed => "Download failed",
+        DlState.Waiting => "Retrying…",
+        _ => "Queued",
+    };
+    [JsonIgnore] public string ActionText => State switch
+    {
+        DlState.Done => "Play",
+        DlState.Paused => "Resume",
+        DlState.Failed => "Retry",
+        _ => "Pause",
+    };
 }
 
 /// <summary>
@@ -39,6 +60,8 @@ public sealed class DownloadService
     private readonly HttpClient _http;
     private SynchronizationContext? _ui;
     private bool _running;
+    // The job the worker is on, and what stops it when that job is paused or removed.
+    private (DownloadJob? Job, CancellationTokenSource? Stop) _current;
 
     /// <summary>Raised on the thread that added the jobs when a job is added, moves on or progresses.</summary>
     public event Action? Changed;
@@ -62,6 +85,9 @@ public sealed class DownloadService
         foreach (var j in _jobs.Where(j => j.State is DlState.Downloading or DlState.Waiting)) j.State = DlState.Queued;
         if (_jobs.Any(j => j.State == DlState.Queued)) Pump();
     }
+
+    /// <summary>The queue in the order the jobs were added.</summary>
+    public IReadOnlyList<DownloadJob> Jobs { get { lock (_gate) return _jobs.ToList(); } }
 
     /// <summary>Jobs not finished or failed yet.</summary>
     public int ActiveCount { get { lock (_gate) return _jobs.Count(j => j.State is not (DlState.Done or DlState.Failed)); } }
@@ -91,6 +117,59 @@ public sealed class DownloadService
         SaveNow();
         Raise();
         Pump();
+    }
+
+    /// <summary>Stops a job that is not finished; its partial file stays for Resume.</summary>
+    public void Pause(DownloadJob job)
+    {
+        lock (_gate)
+        {
+            if (job.State is DlState.Done or DlState.Failed or DlState.Paused) return;
+            job.State = DlState.Paused;
+            if (_current.Job == job) _current.Stop!.Cancel();
+        }
+        SaveNow();
+        Raise();
+    }
+
+    /// <summary>Queues a paused job again; it continues from its partial file.</summary>
+    public void Resume(DownloadJob job) => Requeue(job, DlState.Paused);
+
+    /// <summary>Queues a failed job again, from where its file stopped.</summary>
+    public void Retry(DownloadJob job) => Requeue(job, DlState.Failed);
+
+    private void Requeue(DownloadJob job, DlState from)
+    {
+        lock (_gate)
+        {
+            if (job.State != from) return;
+            job.State = DlState.Queued;
+        }
+        _ui = SynchronizationContext.Current ?? _ui;
+        SaveNow();
+        Raise();
+        Pump();
+    }
+
+    /// <summary>Takes a job off the queue and deletes its file unless it finished; the file of the
+    /// job being downloaded is deleted by the worker once it has stopped writing it.</summary>
+    public void Remove(DownloadJob job)
+    {
+        bool running;
+        lock (_gate)
+        {
+            if (!_jobs.Remove(job)) return;
+            running = _current.Job == job;
+            if (running) _current.Stop!.Cancel();
+        }
+        if (!running && !job.IsDone) DeleteFile(job);
+        SaveNow();
+        Raise();
+    }
+
+    private static void DeleteFile(DownloadJob job)
+    {
+        try { File.Delete(job.Path); } catch { /* in use or gone; the job is off the queue either way */ }
     }
 
     /// <summary>Writes the queue and each job's progress, so a restart picks it up.</summary>
@@ -139,49 +218,65 @@ public sealed class DownloadService
             while (true)
             {
                 DownloadJob? job;
+                var stop = new CancellationTokenSource();
                 lock (_gate)
                 {
                     job = _jobs.FirstOrDefault(j => j.State == DlState.Queued);
                     if (job == null) { _running = false; return; }
+                    _current = (job, stop);
                 }
-                await RunAsync(job);
+                await RunAsync(job, stop.Token);
+                bool removed;
+                lock (_gate) { _current = default; removed = !_jobs.Contains(job); }
+                if (removed) DeleteFile(job);
             }
         });
     }
 
-    private async Task RunAsync(DownloadJob job)
+    // A paused or removed job stops at once and keeps the state Pause or Remove gave it.
+    private async Task RunAsync(DownloadJob job, CancellationToken stop)
     {
         for (int attempt = 1; ; attempt++)
         {
             try
             {
-                job.State = DlState.Downloading;
+                if (!Set(job, DlState.Downloading, stop)) break;
                 Raise();
-                await FetchAsync(job);
-                job.State = DlState.Done;
+                await FetchAsync(job, stop);
+                Set(job, DlState.Done, stop);
                 break;
             }
             catch
             {
-                if (attempt >= Attempts) { job.State = DlState.Failed; break; }
-                job.State = DlState.Waiting;
+                if (attempt >= Attempts) { Set(job, DlState.Failed, stop); break; }
+                if (!Set(job, DlState.Waiting, stop)) break;
                 Raise();
-                await Task.Delay(RetryDelay);
+                try { await Task.Delay(RetryDelay, stop); } catch (OperationCanceledException) { break; }
             }
         }
         SaveNow();
         Raise();
     }
 
+    private bool Set(DownloadJob job, DlState state, CancellationToken stop)
+    {
+        lock (_gate)
+        {
+            if (stop.IsCancellationRequested) return false;
+            job.State = state;
+            return true;
+        }
+    }
+
     // Continues a partial file with a Range request; a server that ignores Range sends the
     // whole file, which then replaces it.
-    private async Task FetchAsync(DownloadJob job)
+    private async Task FetchAsync(DownloadJob job, CancellationToken stop)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(job.Path)!);
         long have = File.Exists(job.Path) ? new FileInfo(job.Path).Length : 0;
         using var req = new HttpRequestMessage(HttpMethod.Get, job.Url);
         if (have > 0) req.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(have, null);
-        using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead);
+        using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, stop);
         // The whole file is already here.
         if (resp.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable && have > 0) { job.Bytes = job.Total = have; return; }
         resp.EnsureSuccessStatusCode();
@@ -189,13 +284,13 @@ public sealed class DownloadService
         if (!partial) have = 0;
         job.Bytes = have;
         job.Total = have + (resp.Content.Headers.ContentLength ?? 0);
-        await using var src = await resp.Content.ReadAsStreamAsync();
+        await using var src = await resp.Content.ReadAsStreamAsync(stop);
         await using var dst = new FileStream(job.Path, partial ? FileMode.Append : FileMode.Create, FileAccess.Write);
         var buf = new byte[81920];
         int read, lastPct = (int)job.Pct;
-        while ((read = await src.ReadAsync(buf)) > 0)
+        while ((read = await src.ReadAsync(buf, stop)) > 0)
         {
-            await dst.WriteAsync(buf.AsMemory(0, read));
+            await dst.WriteAsync(buf.AsMemory(0, read), stop);
             job.Bytes += read;
             if ((int)job.Pct != lastPct) { lastPct = (int)job.Pct; Raise(); }
         }
