@@ -29,6 +29,7 @@ public sealed partial class MainWindow : Window
         ["series"] = typeof(SeriesPage),
         ["search"] = typeof(SearchPage),
         ["favorites"] = typeof(FavoritesPage),
+        ["downloads"] = typeof(DownloadsPage),
     };
 
     private readonly DispatcherTimer _poll = new();
