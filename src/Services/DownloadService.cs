@@ -77,6 +77,8 @@ public sealed class DownloadService
     internal DownloadService(string stateFile)
     {
         _stateFile = stateFile;
+        // Jobs that continue from the last run report on the thread that made the service.
+        _ui = SynchronizationContext.Current;
         _http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         // Same identity as the catalogue calls; some panels reject unknown User-Agents.
         _http.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "VLC/3.0.20 LibVLC/3.0.20");
