@@ -19,6 +19,7 @@ public sealed partial class MainWindow : Window
     private static readonly Dictionary<string, Type> Sections = new()
     {
         ["playlists"] = typeof(PlaylistsPage),
+        ["settings"] = typeof(SettingsPage),
     };
 
     private readonly DispatcherTimer _poll = new();

@@ -31,7 +31,7 @@ public sealed class AppSettings
     public int BufferMs { get; set; } = 1500;                   // network caching
 
     // ─── Live playback ───
-    public string StreamFormat { get; set; } = "ts";            // "ts" | "m3u8"
+    public string StreamFormat { get; set; } = "ts";            // "ts" | "hls"
     /// <summary>
     /// With LastChannelUrl, this decides whether the last channel reopens at startup.
     /// </summary>
