@@ -236,6 +236,12 @@ public sealed partial class PlaylistsPage : Page
             foreach (var c in inputs) c.IsEnabled = false;
             try
             {
+                // The playlist is checked first; an edit with no password typed keeps the saved one.
+                var (probed, probeErr) = await AppState.Api.ProbePlaylistAsync(typeBox.SelectedIndex != 0
+                    ? new Provider { Type = "m3u", M3uUrl = m3u.Text.Trim() }
+                    : new Provider { Type = "xtream", PortalUrl = portal.Text.Trim(), Username = user.Text.Trim(),
+                                     Password = pass.Password.Length > 0 ? pass.Password : existing?.Password });
+                if (!probed) { error.Text = probeErr ?? "Playlist check failed."; args.Cancel = true; return; }
                 var token = await EnsureTokenAsync();
                 if (token is null) { error.Text = "Not signed in."; args.Cancel = true; return; }
                 // Each body carries only its own type's fields. All text is trimmed except the
