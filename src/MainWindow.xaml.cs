@@ -19,6 +19,9 @@ public sealed partial class MainWindow : Window
     private static readonly Dictionary<string, Type> Sections = new()
     {
         ["playlists"] = typeof(PlaylistsPage),
+        ["movies"] = typeof(MoviesPage),
+        ["series"] = typeof(SeriesPage),
+        ["downloads"] = typeof(DownloadsPage),
         ["settings"] = typeof(SettingsPage),
     };
 
