@@ -28,11 +28,23 @@ public sealed partial class MainWindow : Window
     private readonly DispatcherTimer _poll = new();
     private DateTime _codeShownAt;
     private string? _qrUrl;   // the manage URL the QR image shows
+    private readonly TrayIcon _tray;
+    private readonly TaskbarProgress _taskbar = new();
+    private readonly HashSet<DownloadJob> _finished;   // downloads whose balloon was shown, or done at start
 
     public MainWindow()
     {
         InitializeComponent();
         Title = "SelviLio";
+        _tray = new TrayIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "SelviLio.ico"));
+        _tray.SetTip(Title);
+        _tray.Open += BringToFront;
+        _tray.BalloonClicked += () => { BringToFront(); NavigateContent("downloads"); };
+        _tray.BuildMenu = () => new() { new("Open", BringToFront, IsDefault: true), new("Exit", ExitFromTray) };
+        _finished = AppState.Downloads.Jobs.Where(j => j.IsDone).ToHashSet();
+        AppState.Downloads.Changed += OnDownloadsChanged;
+        Closed += (_, _) => { AppState.Downloads.Changed -= OnDownloadsChanged; _tray.Dispose(); };
+        ShowDownloads();
         _poll.Tick += async (_, _) => { _poll.Stop(); await CheckAsync(); };
         _ = CheckAsync();
     }
@@ -193,6 +205,33 @@ public sealed partial class MainWindow : Window
         SettingsStore.Current.AdvancedUi = on;
         SettingsStore.Save();
         if (ActivationView.Visibility == Visibility.Collapsed) ShowHome();
+    }
+
+    // Changed can come from the download worker's thread (a queue resumed at start).
+    private void OnDownloadsChanged() => DispatcherQueue.TryEnqueue(ShowDownloads);
+
+    /// <summary>The download queue on the taskbar button: the running job's percent, Paused while a
+    /// job is paused and none runs, nothing when idle; and a tray balloon for each finished job.</summary>
+    private void ShowDownloads()
+    {
+        var jobs = AppState.Downloads.Jobs;
+        var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
+        if (jobs.FirstOrDefault(j => j.State is DlState.Downloading or DlState.Waiting) is { } run)
+            _taskbar.Set(hwnd, TaskbarProgress.State.Normal, run.Pct);
+        else if (jobs.FirstOrDefault(j => j.State == DlState.Paused) is { } paused)
+            _taskbar.Set(hwnd, TaskbarProgress.State.Paused, paused.Pct);
+        else _taskbar.Set(hwnd, TaskbarProgress.State.None);
+        foreach (var j in jobs.Where(j => j.IsDone && _finished.Add(j)))
+            _tray.Balloon("Download finished", j.Title);
+    }
+
+    // Running downloads are confirmed first, as before an update; they continue at the next start.
+    // Closing the one window ends the app and, through Closed, removes the tray icon.
+    private void ExitFromTray()
+    {
+        if (AppState.Downloads.ActiveCount > 0
+            && !_tray.Confirm("Downloads are running. Exit anyway? They will continue the next time SelviLio starts.")) return;
+        Close();
     }
 
     /// <summary>Raises the window when a second launch hands its activation here.</summary>
