@@ -71,7 +71,8 @@ public sealed class CatalogService
         {
             var cats = await _api.GetLiveCategoriesAsync(p);
             var chans = await _api.GetLiveStreamsAsync(p);
-            if (chans.Count == 0) return;
+            // A provider switched to meanwhile keeps its own lists and cache files.
+            if (chans.Count == 0 || Key(p) != _key) return;
             _liveCats = cats; _liveChans = chans;
             await SaveDiskAsync("live_cats_" + _key, cats);
             await SaveDiskAsync("live_chans_" + _key, chans);
@@ -105,7 +106,7 @@ public sealed class CatalogService
         {
             var cats = await _api.GetVodCategoriesAsync(p);
             var items = await _api.GetVodAsync(p);   // single call, all movies
-            if (items.Count == 0) return;
+            if (items.Count == 0 || Key(p) != _key) return;
             _vodCats = cats; _movies = items;
             await SaveDiskAsync("vod_cats_" + _key, cats);
             await SaveDiskAsync("movies_" + _key, items);
@@ -139,7 +140,7 @@ public sealed class CatalogService
         {
             var cats = await _api.GetSeriesCategoriesAsync(p);
             var items = await _api.GetSeriesAsync(p);   // single call, all shows
-            if (items.Count == 0) return;
+            if (items.Count == 0 || Key(p) != _key) return;
             _serCats = cats; _series = items;
             await SaveDiskAsync("series_cats_" + _key, cats);
             await SaveDiskAsync("series_" + _key, items);

@@ -42,6 +42,23 @@ public class CatalogueTests
     }
 
     [Fact]
+    public async Task A_refresh_for_the_previous_provider_that_lands_late_leaves_the_new_ones_lists()
+    {
+        var catalog = AppState.Catalog;
+        catalog.ClearAll();
+        var answer = new TaskCompletionSource();
+        using var late = new Fault(200, """[{ "stream_id": 91, "name": "Old" }]""", answer.Task);
+        using var s = new Stub();
+        var pending = catalog.GetLiveAsync(new Provider { Type = "xtream", PortalUrl = late.Url, Username = "u1", Password = "p1" }, force: true);
+        Assert.Equal(2, (await catalog.GetLiveAsync(s.Provider)).Items.Count);
+        answer.SetResult();
+        await pending;
+        Assert.Equal("One Two", string.Join(" ", (await catalog.GetLiveAsync(s.Provider)).Items.Select(c => c.Name)));
+        catalog.Clear();
+        Assert.Equal("One Two", string.Join(" ", (await catalog.GetLiveAsync(s.Provider)).Items.Select(c => c.Name)));   // and on disk
+    }
+
+    [Fact]
     public async Task Movie_info_and_series_info_with_episode_urls()
     {
         using var s = new Stub();

@@ -73,13 +73,13 @@ internal sealed class Stub : IDisposable
     }
 }
 
-/// <summary>A server that answers every request with one status and body, for the error paths.</summary>
+/// <summary>A server that answers every request with one status and body (once <c>wait</c> is done), for the error paths.</summary>
 internal sealed class Fault : IDisposable
 {
     private readonly WebApplication _app;
     public string Url { get; }
 
-    public Fault(int status, string body = "<html>oops</html>")
+    public Fault(int status, string body = "<html>oops</html>", Task? wait = null)
     {
         int port = Stub.FreePort();
         Url = $"http://127.0.0.1:{port}";
@@ -87,7 +87,7 @@ internal sealed class Fault : IDisposable
         b.WebHost.UseKestrel(k => k.Listen(IPAddress.Loopback, port));
         b.Logging.ClearProviders();
         _app = b.Build();
-        _app.Run(c => { c.Response.StatusCode = status; c.Response.ContentType = "text/html"; return c.Response.WriteAsync(body); });
+        _app.Run(async c => { if (wait != null) await wait; c.Response.StatusCode = status; c.Response.ContentType = "text/html"; await c.Response.WriteAsync(body); });
         _app.StartAsync().GetAwaiter().GetResult();
     }
 
