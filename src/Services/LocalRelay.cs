@@ -62,7 +62,9 @@ public sealed class LocalRelay : IDisposable
         }
     }
 
-    public void SetRecording(string? file)
+    /// <summary>Starts (or, with null, stops) copying the relayed bytes to file. False when the
+    /// file could not be opened, so nothing is recorded.</summary>
+    public bool SetRecording(string? file)
     {
         lock (_recLock)
         {
@@ -75,6 +77,7 @@ public sealed class LocalRelay : IDisposable
                 try { _recStream = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.Read); }
                 catch { _recStream = null; }
             }
+            return file == null || _recStream != null;
         }
     }
 
@@ -106,10 +109,11 @@ public sealed class LocalRelay : IDisposable
                 await DrainRequest(net, token);
                 if (string.IsNullOrEmpty(url)) return;
                 using var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
+                resp.EnsureSuccessStatusCode();
                 var head = System.Text.Encoding.ASCII.GetBytes(
                     "HTTP/1.1 200 OK\r\nContent-Type: video/mp2t\r\nConnection: close\r\nCache-Control: no-cache\r\n\r\n");
-                // Status and headers go out only after the provider answered, so a failed upstream
-                // request just drops the connection without a 200.
+                // Status and headers go out only after the provider answered with success, so a
+                // failed upstream request or an error status just drops the connection without a 200.
                 await net.WriteAsync(head, token);
                 using var src = await resp.Content.ReadAsStreamAsync(token);
                 var buf = new byte[64 * 1024];

@@ -38,10 +38,12 @@ public sealed class RecordingService
             // Each recording gets its own LibVLC instance and player, separate from any visible
             // playback, and Stop disposes both.
             _vlc = new LibVLC(new[] { "--no-video-title-show" });
-            var media = new Media(_vlc, new Uri(url));
+            // The player keeps its own reference to the media, so it is released here.
+            using var media = new Media(_vlc, new Uri(url));
             // The stream is remuxed to MPEG-TS without transcoding and written to the file at
-            // path.
-            media.AddOption($":sout=#standard{{access=file,mux=ts,dst={path}}}");
+            // path, quoted and escaped so a comma or brace in the title stays part of the name.
+            var dst = path.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "\\'");
+            media.AddOption($":sout=#standard{{access=file,mux=ts,dst=\"{dst}\"}}");
             media.AddOption(":sout-keep");
             media.AddOption($":network-caching={SettingsStore.Current.BufferMs}");
             _mp = new MediaPlayer(_vlc);

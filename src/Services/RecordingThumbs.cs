@@ -56,7 +56,7 @@ public static class RecordingThumbs
             var mjpegPath = Path.Combine(tmp, "out.mjpeg");
 
             vlc = new LibVLC(new[] { "--no-audio", "--no-osd", "--no-video-title-show", "--quiet" });
-            var media = new Media(vlc, new Uri(videoPath));
+            using var media = new Media(vlc, new Uri(videoPath));
 
             // Parse media first to learn its duration (if available)
             long durationMs = 0;
