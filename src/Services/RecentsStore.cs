@@ -49,27 +49,34 @@ internal static class UserDataPaths
     /// </summary>
     public static string CurrentProviderKey() => AppState.Provider is { } p ? ProviderKey.For(p) : "none";
 
+    // Files whose last read failed on an I/O error (locked or unreadable for the moment).
+    private static readonly HashSet<string> Unread = new();
+
     /// <summary>
-    /// A missing, unreadable or malformed file yields an empty list. The next Save then overwrites
-    /// whatever was on disk.
+    /// A missing or malformed file yields an empty list, and the next Save overwrites it. A file
+    /// that exists but can't be read is marked, so the next Save leaves it as it is.
     /// </summary>
     public static List<UserItem> Load(string file)
     {
         try
         {
             var path = System.IO.Path.Combine(Dir, file);
+            lock (Unread) Unread.Remove(file);
             if (!System.IO.File.Exists(path)) return new List<UserItem>();
             return System.Text.Json.JsonSerializer.Deserialize<List<UserItem>>(
                 System.IO.File.ReadAllText(path)) ?? new List<UserItem>();
         }
+        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException) { lock (Unread) Unread.Add(file); return new List<UserItem>(); }
         catch { return new List<UserItem>(); }
     }
 
     /// <summary>
-    /// Write failures are swallowed, so a failed save is silent and the change is lost.
+    /// Write failures are swallowed, so a failed save is silent and the change is lost. A file
+    /// whose last read failed is left as it is.
     /// </summary>
     public static void Save(string file, List<UserItem> items)
     {
+        lock (Unread) if (Unread.Contains(file)) return;
         try
         {
             System.IO.Directory.CreateDirectory(Dir);

@@ -51,25 +51,33 @@ internal static class UserDataPaths
     public static string CurrentProviderKey()
         => AppState.Provider is { } p ? ProviderKey.For(p) : "none";
 
+    // Files whose last read failed on an I/O error (locked or unreadable for the moment).
+    private static readonly HashSet<string> Unread = new();
+
     /// <summary>
     /// A missing file, unreadable JSON or a JSON null all give an empty list, so callers never
-    /// receive null.
+    /// receive null. A file that exists but can't be read is marked, so the Save that follows
+    /// does not overwrite it with that empty list.
     /// </summary>
     public static List<UserItem> Load(string file)
     {
         try
         {
             var p = Path.Combine(Dir, file);
+            lock (Unread) Unread.Remove(file);
             return File.Exists(p) ? JsonSerializer.Deserialize<List<UserItem>>(File.ReadAllText(p)) ?? new() : new();
         }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { lock (Unread) Unread.Add(file); return new(); }
         catch { return new(); }
     }
 
     /// <summary>
-    /// Write errors are swallowed, so a failed save reports nothing.
+    /// Write errors are swallowed, so a failed save reports nothing. A file whose last read failed
+    /// is left as it is.
     /// </summary>
     public static void Save(string file, List<UserItem> items)
     {
+        lock (Unread) if (Unread.Contains(file)) return;
         try { Directory.CreateDirectory(Dir); File.WriteAllText(Path.Combine(Dir, file), JsonSerializer.Serialize(items)); }
         catch { }
     }
@@ -213,7 +221,7 @@ public static class FavoritesStore
         // favourites is skipped, and each added item is stamped with the current provider.
         foreach (var it in items.OrderByDescending(x => x.AddedAt))
             if (!list.Any(i => i.Url == it.Url && i.Provider == prov)) { it.Provider = prov; list.Add(it); }
-        UserDataPaths.Save(File, list);
+        Save(list);
     }
 
     /// <summary>Проверить, в избранном ли элемент (канал `url` — уникален).</summary>
