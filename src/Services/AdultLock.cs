@@ -12,15 +12,16 @@ public static class AdultLock
     public static bool Locked => !Unlocked && SettingsStore.Current.ParentalEnabled
         && !string.IsNullOrEmpty(SettingsStore.Current.ParentalPin);
 
-    // Substring matcher on the lower-cased category name.
+    // Substring matcher on the lower-cased category name, with a space before it so that an
+    // entry with a leading space also matches a word at the start.
     static readonly string[] Words = {
         "xxx", "adult", "18+", "+18", "porn", " sex", "erotic"
     };
 
     public static bool IsAdult(string? name)
     {
-        var n = (name ?? "").ToLowerInvariant();
-        return n.Length > 0 && Words.Any(w => n.Contains(w));
+        var n = " " + (name ?? "").ToLowerInvariant();
+        return n.Length > 1 && Words.Any(w => n.Contains(w));
     }
 
     /// <summary>Category ids that match — drives hiding + saved/resume filtering.</summary>

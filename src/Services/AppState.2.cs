@@ -47,8 +47,8 @@ public static class AppState
             _all.AddRange(s.Providers ?? []);
         }
         _provider = string.IsNullOrEmpty(s.ActiveProviderId)
-            ? s.Providers.FirstOrDefault()
-            : s.Providers.FirstOrDefault(p => p.Id == s.ActiveProviderId) ?? s.Providers.FirstOrDefault();
+            ? s.Providers?.FirstOrDefault()
+            : s.Providers?.FirstOrDefault(p => p.Id == s.ActiveProviderId) ?? s.Providers?.FirstOrDefault();
         RaiseChanged();
     }
 

@@ -120,12 +120,14 @@ public static class FavoritesBackup
         _debounce?.Cancel();
         var cts = _debounce = new CancellationTokenSource();
         // Each change cancels the previous timer, so a burst of edits less than 4 seconds apart
-        // produces a single sync, 4 seconds after the last one.
+        // produces a single sync, 4 seconds after the last one. It runs on the UI thread where the
+        // change came from there, as Backup now and Restore now do, so two syncs never touch the
+        // shared state from two threads at once.
         Task.Delay(4000, cts.Token).ContinueWith(async t =>
         {
             if (t.IsCanceled) return;
             try { await SyncAsync(); } catch { }
-        }, TaskScheduler.Default);
+        }, SynchronizationContext.Current != null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Default);
     }
 
     private static async Task<bool> RestoreAsync(string token, long pid)

@@ -154,9 +154,10 @@ public static class ProviderDiagnosis
 
     private static string Host(Provider p)
     {
+        // The host probed: the portal when it and the username are set, else the M3U link.
         // Authority keeps any non-default port, e.g. "host:8080"; an unparsable URL is shown as
         // given.
-        var raw = p.PortalUrl ?? p.M3uUrl ?? "";
+        var raw = (!string.IsNullOrEmpty(p.PortalUrl) && !string.IsNullOrEmpty(p.Username) ? p.PortalUrl : p.M3uUrl) ?? "";
         return Uri.TryCreate(raw, UriKind.Absolute, out var u) ? u.Authority : raw;
     }
 
