@@ -17,9 +17,14 @@ public sealed partial class FavoritesPage : Page
         Loaded += (_, _) => Refresh();
     }
 
+    int _refreshes;
     async void Refresh()
     {
+        // Only the latest refresh fills the grid, so an earlier one that finishes last can't bring
+        // back removed favourites.
+        int n = ++_refreshes;
         var list = await AdultLock.HideSavedAsync(FavoritesStore.All());
+        if (n != _refreshes) return;
         // Detach from the old collection before replacing it, so it stops saving order. The
         // constructor fills the new one without raising events, so loading never triggers a save.
         _items.CollectionChanged -= Items_Changed;

@@ -92,6 +92,12 @@ namespace SelviLio.Pages
                 {
                     CategoryList.ScrollIntoView(CategoryList.SelectedItem);
                 }
+
+                // The selection just showed its category; a search in the box stays on screen.
+                if (!string.IsNullOrWhiteSpace(SearchBox.Text))
+                {
+                    SearchBox_TextChanged(this, null);
+                }
             }
             finally
             {

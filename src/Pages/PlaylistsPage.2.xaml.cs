@@ -362,6 +362,9 @@ public sealed partial class PlaylistsPage : Page
                     live = t1.Result.Count; mov = t2.Result.Count; ser = t3.Result.Count;
                 }
                 catch { }
+                // Nothing counted (a failed request gives an empty list or throws): no counts are
+                // shown as if real, and the button stays for another try.
+                if (live + mov + ser == 0) { loadBtn.IsEnabled = true; loadBtn.Content = "Couldn't count — try again"; return; }
                 var at = panel.Children.IndexOf(loadBtn);
                 panel.Children.Remove(loadBtn);
                 Row("Live channels", CountLabel(live), null);

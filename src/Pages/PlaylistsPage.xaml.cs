@@ -77,6 +77,15 @@ public sealed partial class PlaylistsPage : Page
                 AppState.MyToken = null;
                 token = await EnsureTokenAsync();
                 if (token is not null) pls = await AppState.Api.MyGetPlaylistsAsync(token);
+                // Still nothing: a failed sign-in keeps the error EnsureTokenAsync showed, and the
+                // account is not shown as one without playlists.
+                if (pls is null)
+                {
+                    if (StatusLine.Text == "Signing in…")
+                        StatusLine.Text = token is null ? "Couldn't sign in — tap refresh to retry." : "Couldn't load playlists — tap refresh to retry.";
+                    ShowList(new());
+                    return;
+                }
             }
             pls ??= new();
             var acct = string.IsNullOrEmpty(AppState.AccountStatus) ? "" : $"Account: {AppState.AccountStatus}   ·   ";
@@ -125,6 +134,7 @@ public sealed partial class PlaylistsPage : Page
         var (ok, err) = await AuthedMutate(t => AppState.Api.MyActivateAsync(t, Tag(sender)));
         Loading.IsActive = false;
         if (!ok) { await Msg("Couldn't activate", err); return; }
+        await LoadAsync();
         App.Main?.ReloadActiveProvider();
     }
 
@@ -242,16 +252,15 @@ public sealed partial class PlaylistsPage : Page
                     : new Provider { Type = "xtream", PortalUrl = portal.Text.Trim(), Username = user.Text.Trim(),
                                      Password = pass.Password.Length > 0 ? pass.Password : existing?.Password });
                 if (!probed) { error.Text = probeErr ?? "Playlist check failed."; args.Cancel = true; return; }
-                var token = await EnsureTokenAsync();
-                if (token is null) { error.Text = "Not signed in."; args.Cancel = true; return; }
                 // Each body carries only its own type's fields. All text is trimmed except the
                 // password, which is sent exactly as typed.
                 object body = typeBox.SelectedIndex != 0
                     ? new { type = "m3u", name = name.Text.Trim(), m3u_url = m3u.Text.Trim(), epg_url = epg.Text.Trim() }
                     : (object)new { type = "xtream", name = name.Text.Trim(), portal_url = portal.Text.Trim(), username = user.Text.Trim(), password = pass.Password };
-                var (ok, err) = existing == null
-                    ? await AppState.Api.MyCreateAsync(token, body)
-                    : await AppState.Api.MyUpdateAsync(token, existing.Id, body);
+                // A stale token signs in again once, as for the other changes.
+                var (ok, err) = await AuthedMutate(t => existing == null
+                    ? AppState.Api.MyCreateAsync(t, body)
+                    : AppState.Api.MyUpdateAsync(t, existing.Id, body));
                 if (!ok) { error.Text = err ?? "Save failed."; args.Cancel = true; return; }
             }
             finally
@@ -411,14 +420,16 @@ public sealed partial class PlaylistsPage : Page
                     var tLive = AppState.Api.GetLiveStreamsAsync(prov, null);
                     var tVod = AppState.Api.GetVodAsync(prov, null);
                     var tSeries = AppState.Api.GetSeriesAsync(prov);
-                    // If any of the three requests fails, the catch skips every assignment and all
-                    // three counts show 0.
+                    // If any of the three requests throws, the catch skips every assignment.
                     await Task.WhenAll(tLive, tVod, tSeries);
                     live = tLive.Result.Count;
                     mov = tVod.Result.Count;
                     ser = tSeries.Result.Count;
                 }
                 catch { }
+                // Nothing counted (a failed request gives an empty list or throws): no counts are
+                // shown as if real, and the button stays for another try.
+                if (live + mov + ser == 0) { loadBtn.IsEnabled = true; loadBtn.Content = "Couldn't count — try again"; return; }
                 panel.Children.Remove(loadBtn);
                 // CompactNum formats with separators and marks large totals, e.g. 1234 becomes
                 // "1,234" and 40000 becomes "40,000+".

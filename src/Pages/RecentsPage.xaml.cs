@@ -25,10 +25,15 @@ public sealed partial class RecentsPage : Page
     private bool _ready;
     private string _filter = "all";
     public RecentsPage() { InitializeComponent(); Loaded += (_, _) => { IncognitoToggle.IsOn = SettingsStore.Current.IncognitoRecents; UpdateIncognitoIcon(); _ready = true; Refresh(); }; }
+    private int _refreshes;
     private async void Refresh()
     {
-        // Runs on every change, and the filter is reapplied to a fresh copy each time.
+        // Runs on every change, and the filter is reapplied to a fresh copy each time. Only the
+        // latest refresh fills the grid, so an earlier one that finishes last can't bring back
+        // deleted entries.
+        int n = ++_refreshes;
         var all = await AdultLock.HideSavedAsync(RecentsStore.All());
+        if (n != _refreshes) return;
         if (_filter != "all") all = all.Where(i => string.Equals(i.Type, _filter, StringComparison.OrdinalIgnoreCase)).ToList();
         Grid.ItemsSource = all;
         Empty.Visibility = all.Count == 0 ? Visibility.Visible : Visibility.Collapsed;

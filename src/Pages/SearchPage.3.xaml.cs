@@ -38,6 +38,7 @@ public sealed partial class SearchPage : Page
         var (_, tv) = await AppState.Catalog.GetLiveAsync(p);
         var (_, mo) = await AppState.Catalog.GetMoviesAsync(p);
         var (_, se) = await AppState.Catalog.GetSeriesAsync(p);
+        Status.Text = "";
 
         // Builds fresh Channel, Movie and Series objects holding only the fields that search and
         // the result lists use.

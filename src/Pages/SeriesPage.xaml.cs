@@ -73,6 +73,8 @@ public sealed partial class SeriesPage : Page
                      : keepSelection && prevId != null ? list.FindIndex(c => c.CategoryId == prevId) : 0;
             CategoryList.SelectedIndex = keep < 0 ? 0 : keep;
             if (reopen >= 0) CategoryList.ScrollIntoView(CategoryList.SelectedItem);
+            // The selection just showed its category; a search in the box stays on screen.
+            if (!string.IsNullOrWhiteSpace(SearchBox.Text)) SearchBox_TextChanged(this, null);
         }
         finally { Loading.IsActive = false; }
     }
