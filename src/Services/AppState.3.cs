@@ -95,10 +95,10 @@ public static class AppState
         var provider = Provider;
         if (provider is null || System.String.IsNullOrEmpty(provider.PortalUrl))
         {
-            // Only these four fields are cleared; PlaylistIsTrial and ActivePlaylistName keep
-            // their previous values.
+            // These five fields are cleared; ActivePlaylistName keeps its previous value.
             PlaylistExpiry = null;
             PlaylistStatus = null;
+            PlaylistIsTrial = false;
             PlaylistMaxCons = null;
             PlaylistActiveCons = null;
             return;

@@ -117,7 +117,7 @@ public static class AppState
         var p = Provider;
         if (p is null || string.IsNullOrEmpty(p.PortalUrl))
         {
-            PlaylistExpiry = null; PlaylistStatus = null; PlaylistMaxCons = null; PlaylistActiveCons = null;
+            PlaylistExpiry = null; PlaylistStatus = null; PlaylistIsTrial = false; PlaylistMaxCons = null; PlaylistActiveCons = null;
             return;
         }
         var u = await Api.GetUserInfoAsync(p);
