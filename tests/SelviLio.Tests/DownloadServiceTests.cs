@@ -121,7 +121,8 @@ public class DownloadServiceTests
         svc.Pause(job);
         await Until(() => File.Exists(job.Path) && new FileInfo(job.Path).Length == 100_000);
         Assert.Equal(DlState.Paused, job.State);
-        Assert.Equal(DlState.Paused, new DownloadService(Path.Combine(dir, "downloads.json")).Find(url)!.State);
+        // The worker saves the queue again as it stops: read it once that write is whole.
+        await Until(() => new DownloadService(Path.Combine(dir, "downloads.json")).Find(url)?.State == DlState.Paused);
 
         svc.Resume(job);
         await Until(() => job.IsDone);
