@@ -95,9 +95,9 @@ public static class AdultLock
         if (!Locked) return true;
         var box = new Microsoft.UI.Xaml.Controls.PasswordBox { PlaceholderText = "PIN (default 0000)", MaxLength = 8 };
         var err = new Microsoft.UI.Xaml.Controls.TextBlock
-        { Text = "Wrong PIN - try again.", Foreground = (Microsoft.UI.Xaml.Media.Brush)new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 0xFF, 0x8D, 0x8D)),
+        { Text = "Wrong PIN - try again.", Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 0xFF, 0x8D, 0x8D)),
           FontSize = 12, Visibility = Microsoft.UI.Xaml.Visibility.Collapsed };
-        var dlg = new Microsoft.UI.Xaml.Controls.ContentDialog { Title = (object)"Adult content locked",
+        var dlg = new Microsoft.UI.Xaml.Controls.ContentDialog { Title = "Adult content locked",
             Content = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 8, Children = { box, err } },
             PrimaryButtonText = "Unlock", CloseButtonText = "Cancel", DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Primary, XamlRoot = root };
 

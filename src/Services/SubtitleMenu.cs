@@ -30,10 +30,10 @@ public static class SubtitleMenu {
   // Walks the player's child objects and sets the "sub-margin" variable on those that have it.
   // Disabled for good once the native library or its entry points are missing.
   public static void SetMargin(MediaPlayer mp, int px) {
-    if (mp == null || _noNative || ((Internal?)mp)?.NativeReference == IntPtr.Zero)
+    if (mp == null || _noNative || mp.NativeReference == IntPtr.Zero)
       return;
     // Negative margins are clamped to 0 before any native call.
-    try { SetMargin(((Internal)mp).NativeReference, Math.Max(0, px), 0); }
+    try { SetMargin(mp.NativeReference, Math.Max(0, px), 0); }
     catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { _noNative = true; }
   }
 
