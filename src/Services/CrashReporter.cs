@@ -33,7 +33,7 @@ public static class CrashReporter
         {
             var payload = new
             {
-                appVersion = "1.0.52",
+                appVersion = AppInfo.Version,
                 device = DeviceTag(),
                 os = Environment.OSVersion.Version.ToString(),
                 detail = detail.Length > 64_000 ? detail[..64_000] : detail,
@@ -66,7 +66,7 @@ public static class CrashReporter
             var tail = log.Length > 60_000 ? log[^60_000..] : log;
             var payload = new
             {
-                appVersion = "1.0.52",
+                appVersion = AppInfo.Version,
                 device = DeviceTag(),
                 os = Environment.OSVersion.Version.ToString(),
                 detail = $"[flushed crash.log]\n{tail}",
