@@ -155,10 +155,10 @@ public static class FavoritesBackup
             try
             {
                 if (missing.Any(m => m.Type == "LIVE"))
-                    live = (await AppState.Catalog.GetLiveAsync(p)).Item2.Where(c => c.StreamUrl != null)
+                    live = (await AppState.Catalog.GetLiveAsync(p)).Items.Where(c => c.StreamUrl != null)
                         .GroupBy(c => c.StreamId).ToDictionary(g => g.Key, g => g.First().StreamUrl!);
                 if (missing.Any(m => m.Type == "MOVIE"))
-                    movies = (await AppState.Catalog.GetMoviesAsync(p)).Item2.Where(m => m.StreamUrl != null)
+                    movies = (await AppState.Catalog.GetMoviesAsync(p)).Items.Where(m => m.StreamUrl != null)
                         .GroupBy(m => m.StreamId).ToDictionary(g => g.Key, g => g.First().StreamUrl!);
             }
             catch { }
