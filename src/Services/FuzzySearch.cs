@@ -167,10 +167,10 @@ public static class FuzzySearch
         {
             // FormD splits "é" into "e" plus a combining mark, and the mark is then dropped.
             var d = t.Normalize(NormalizationForm.FormD);
-            var nn = new StringBuilder(d.Length);
+            var bare = new StringBuilder(d.Length);
             foreach (var c in d)
-                if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark) nn.Append(c);
-            t = nn.ToString();
+                if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark) bare.Append(c);
+            t = bare.ToString();
         }
 
         // Strip leading provider tagging only when a real separator (" - ", a pipe or a colon)
