@@ -250,7 +250,7 @@ public static class FavoritesBackup
         catch { return null; }
     }
 
-    // ---- Eşleme (öğrenilmiş sınır: unit-testsiz, mantık burada) ----
+    // ---- Eşleme ----
     internal static string KeyOf(UserItem i) => TypeOf(i) + "|" + RefOf(i);
     private static string KeyOf(FavDto f) => f.Type + "|" + f.RefId;
     private static string TypeOf(UserItem i) => i.Type switch { "live" => "LIVE", "series" => "SERIES", _ => "MOVIE" };
@@ -281,7 +281,7 @@ public static class FavoritesBackup
         {
             Type = TypeOf(i), RefId = RefOf(i), DisplayName = i.Name, PosterUrl = i.Cover,
             // favoriler newest-first (FavoritesStore.Add insert(0)) → max zaman =
-            // en üst; duvardaki "Son ekleme" sıralaması aynen (crash-out mikro deseni).
+            // en üst; duvardaki "Son ekleme" sıralaması aynen.
             AddedAt = top - n,
         }).ToList();
     }
