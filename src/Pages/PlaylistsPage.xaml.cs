@@ -256,7 +256,7 @@ public sealed partial class PlaylistsPage : Page
                 // password, which is sent exactly as typed.
                 object body = typeBox.SelectedIndex != 0
                     ? new { type = "m3u", name = name.Text.Trim(), m3u_url = m3u.Text.Trim(), epg_url = epg.Text.Trim() }
-                    : (object)new { type = "xtream", name = name.Text.Trim(), portal_url = portal.Text.Trim(), username = user.Text.Trim(), password = pass.Password };
+                    : new { type = "xtream", name = name.Text.Trim(), portal_url = portal.Text.Trim(), username = user.Text.Trim(), password = pass.Password };
                 // A stale token signs in again once, as for the other changes.
                 var (ok, err) = await AuthedMutate(t => existing == null
                     ? AppState.Api.MyCreateAsync(t, body)
@@ -396,10 +396,9 @@ public sealed partial class PlaylistsPage : Page
             else if (diag?.Body != null) Row("Note", diag.Body);
         }
 
-        var key2 = prov != null ? ProviderKey.For(prov) : "";
         // This is the same test as contentLoaded, so the catalogue counts appear exactly when the
         // diagnosis was skipped.
-        if (pl.IsActive && AppState.Catalog.CurrentKey == key2 && AppState.Catalog.LiveCount > 0)
+        if (pl.IsActive && AppState.Catalog.CurrentKey == key && AppState.Catalog.LiveCount > 0)
         {
             Row("Live channels", $"{AppState.Catalog.LiveCount:N0}");
             Row("Movies", $"{AppState.Catalog.MovieCount:N0}");
