@@ -37,8 +37,7 @@ public sealed partial class VodDetailPage : Page
         UpdateFavIcon();
         UpdateResume();
         UpdateDownload();
-        var btns = new[] { ResumeBtn, TrailerBtn, FavBtn, DownloadBtn };
-        Glass.StyleDetail(PlayBtn, btns, TitleText, _item.Cover, Backdrop, Scrim);
+        Glass.StyleDetail(PlayBtn, new[] { ResumeBtn, TrailerBtn, FavBtn, DownloadBtn }, TitleText, _item.Cover, Backdrop, Scrim);
 
         var p = AppState.Provider;
         // Without a provider portal the page shows only the list item's name and cover.
