@@ -76,7 +76,7 @@ public sealed partial class FavoritesPage : Page
             var prov = AppState.Provider;
             // A missing provider or a failing catalogue call falls through to the minimal record
             // built from the favourite.
-            if (prov != null) { try { var r = await AppState.Catalog.GetSeriesAsync(prov, false); show = r.Item2.FirstOrDefault(x => x.SeriesId == sid); } catch { } }
+            if (prov != null) { try { var r = await AppState.Catalog.GetSeriesAsync(prov, false); show = r.Items.FirstOrDefault(x => x.SeriesId == sid); } catch { } }
             Frame.Navigate(typeof(SeriesDetailPage), show ?? new Models.SeriesItem { SeriesId = sid, Name = it.Name, Cover = it.Cover });
             return;
         }
