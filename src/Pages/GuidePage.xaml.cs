@@ -49,10 +49,10 @@ public sealed partial class GuidePage : Page
     private void Category_Changed(object sender, SelectionChangedEventArgs e)
     {
         if (CategoryCombo.SelectedItem is not XtreamCategory cat) return;
-        IEnumerable<Channel> f = cat.CategoryId == "all"
+        IEnumerable<Channel> shown = cat.CategoryId == "all"
             ? _all
             : _all.Where(c => c.CategoryId == cat.CategoryId);
-        ChannelList.ItemsSource = f.Take(Cap).ToList();
+        ChannelList.ItemsSource = shown.Take(Cap).ToList();
     }
 
     private void Search_TextChanged(object sender, TextChangedEventArgs e)
