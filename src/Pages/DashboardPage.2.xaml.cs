@@ -22,7 +22,7 @@ public sealed partial class DashboardPage : Page
     public DashboardPage()
     {
         InitializeComponent();
-        VersionLabel.Text = "v1.0.52";
+        VersionLabel.Text = "v" + AppInfo.Version;
         // bell dropdown - bind the list + react to flyout opening.
 BellList.ItemsSource = _notifs;
         BellFlyout.Opened += async (_, _) => await OnBellOpenedAsync();
@@ -139,9 +139,8 @@ BellList.ItemsSource = _notifs;
         {
             var (version, note) = await AppState.Api.GetLatestWindowsVersionAsync();
             if (string.IsNullOrEmpty(version)) return;
-            // This must match the version shown on VersionLabel; both are written out by hand and
-            // change together.
-            if (!AppUpdater.IsNewer(version, "1.0.52")) return;
+            // Compared with the running version, the one VersionLabel shows.
+            if (!AppUpdater.IsNewer(version, AppInfo.Version)) return;
             // A version the user put off with Later stays hidden, but a newer one shows the banner
             // again.
             if (AppUpdater.DismissedVersion == version) return;
