@@ -355,17 +355,16 @@ public sealed partial class PlaylistsPage : Page
                 {
                     // The three fetches run in parallel. If any one throws, the catch leaves all
                     // three counts at 0.
-                    var t1 = AppState.Api.GetLiveStreamsAsync(prov!);
-                    var t2 = AppState.Api.GetVodAsync(prov!);
-                    var t3 = AppState.Api.GetSeriesAsync(prov!);
-                    await Task.WhenAll(t1, t2, t3);
-                    live = t1.Result.Count; mov = t2.Result.Count; ser = t3.Result.Count;
+                    var tLive = AppState.Api.GetLiveStreamsAsync(prov!);
+                    var tVod = AppState.Api.GetVodAsync(prov!);
+                    var tSeries = AppState.Api.GetSeriesAsync(prov!);
+                    await Task.WhenAll(tLive, tVod, tSeries);
+                    live = tLive.Result.Count; mov = tVod.Result.Count; ser = tSeries.Result.Count;
                 }
                 catch { }
                 // Nothing counted (a failed request gives an empty list or throws): no counts are
                 // shown as if real, and the button stays for another try.
                 if (live + mov + ser == 0) { loadBtn.IsEnabled = true; loadBtn.Content = "Couldn't count — try again"; return; }
-                var at = panel.Children.IndexOf(loadBtn);
                 panel.Children.Remove(loadBtn);
                 Row("Live channels", CountLabel(live), null);
                 Row("Movies", CountLabel(mov), null);
