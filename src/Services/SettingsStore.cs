@@ -162,7 +162,7 @@ public static class SettingsStore
     {
         // The real rows are swapped out for fixed data and restored in finally. Nothing here calls
         // Save, so the file is untouched.
-        var saveResume = Current.Resume; var saveLen = Current.ResumeLen; var watched = Current.Watched;
+        var saveResume = Current.Resume; var saveLen = Current.ResumeLen; var saveWatched = Current.Watched;
         // Not a title that exists.
         static string U(int n) => $"http://t.test/series/u/p/{n}.mkv";
         try
@@ -198,7 +198,7 @@ public static class SettingsStore
         }
         finally
         {
-            Current.Resume = saveResume; Current.ResumeLen = saveLen; Current.Watched = watched;
+            Current.Resume = saveResume; Current.ResumeLen = saveLen; Current.Watched = saveWatched;
             _byId = null;
         }
     }
