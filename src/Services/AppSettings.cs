@@ -16,7 +16,7 @@ public sealed class AppSettings
     public string? LastChannelName { get; set; }
     /// <summary>Don't persist recently-opened entries.</summary>
     public bool IncognitoRecents { get; set; } = false;
-    /// <summary>Use 24-hour clock for MOS timestamps and EPG.</summary>
+    /// <summary>Use 24-hour clock for the dashboard clock and the last-sync time.</summary>
     public bool TimeFormat24 { get; set; }
 
     // ─── Player: playback ───
