@@ -189,18 +189,18 @@ public sealed partial class SeriesDetailPage : Page
     /// downloadable episodes, and labels it with how many are queued/done/ready.</summary>
     private void UpdateSeasonDownload()
     {
-        var todo = SeasonEpisodes().Where(x => !string.IsNullOrEmpty(x.StreamUrl)).ToList();
-        SeasonDlBtn.Visibility = todo.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        var downloadable = SeasonEpisodes().Where(x => !string.IsNullOrEmpty(x.StreamUrl)).ToList();
+        SeasonDlBtn.Visibility = downloadable.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
         // Any Downloads entry counts as queued, but only finished ones count as ready.
-        int queued = todo.Count(x => AppState.Downloads.Find(x.StreamUrl) != null);
-        int ready = todo.Count(x => AppState.Downloads.Find(x.StreamUrl)?.IsDone == true);
-        string all = _season == null ? "Download all" : "Download season " + _season;
+        int queued = downloadable.Count(x => AppState.Downloads.Find(x.StreamUrl) != null);
+        int ready = downloadable.Count(x => AppState.Downloads.Find(x.StreamUrl)?.IsDone == true);
+        string label = _season == null ? "Download all" : "Download season " + _season;
         // With 10 episodes and 4 queued, the label reads "Download season 2 (6 left)". With all 10
         // queued and 7 done, it reads "In Downloads (7/10 ready)".
-        SeasonDlText.Text = queued < todo.Count
-            ? (queued == 0 ? all : $"{all} ({todo.Count - queued} left)")
-            : ready == todo.Count ? "All episodes downloaded" : $"In Downloads ({ready}/{todo.Count} ready)";
+        SeasonDlText.Text = queued < downloadable.Count
+            ? (queued == 0 ? label : $"{label} ({downloadable.Count - queued} left)")
+            : ready == downloadable.Count ? "All episodes downloaded" : $"In Downloads ({ready}/{downloadable.Count} ready)";
     }
 
     /// <summary>Queues the current season's episodes that are not yet in Downloads.</summary>
