@@ -31,8 +31,7 @@ public sealed partial class GuidePage : Page
             SchedTitle.Text = "TV Guide needs an Xtream playlist.";
             return;
         }
-        var (cats, items) = await AppState.Catalog.GetLiveAsync(p, false);
-        _all = items; _cats = cats;
+        (_cats, _all) = await AppState.Catalog.GetLiveAsync(p, false);
         // A synthetic "all" entry sits at index 0 and shows the total channel count.
         var cl = new List<XtreamCategory>
         {
