@@ -176,7 +176,6 @@ namespace SelviLio.Pages
         public string Badge { get; set; } = "";
         public string Kind { get; set; } = "";
 
-        // The type badge is coloured per kind.
         public ImageSource PosterImage => SafeImage.From(Logo);
         /// <summary>
         /// Movie rating wins when both Movie and Series are set; with neither, null is passed to
@@ -189,6 +188,7 @@ namespace SelviLio.Pages
         /// gradient depends on Title alone.
         /// </summary>
         public Brush Fallback => SettingsStore.Current.AdvancedUi ? Services.Glass.TitleGradient(Title, 1d) : (Brush)Application.Current.Resources["CardBrush"];
+        // The type badge is coloured per kind.
         public Brush BadgeBrush
         {
             get
