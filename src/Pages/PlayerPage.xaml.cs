@@ -65,7 +65,7 @@ public sealed partial class PlayerPage : Page
     private string _url = "";
     private string _title = "";
     private bool _ended;
-    private bool _seeking;   // the seek bar is being moved by the clock, not by the user
+    private bool _clockMovesSeek;   // the seek bar is being moved by the clock, not by the user
     private int _ticks;
     private readonly DispatcherTimer _clock = new() { Interval = TimeSpan.FromMilliseconds(500) };
     private readonly DispatcherTimer _hideBar = new() { Interval = TimeSpan.FromSeconds(4) };
@@ -136,10 +136,10 @@ public sealed partial class PlayerPage : Page
         SeekRow.Visibility = len > 0 ? Visibility.Visible : Visibility.Collapsed;
         if (len > 0)
         {
-            _seeking = true;
+            _clockMovesSeek = true;
             Seek.Maximum = len / 1000.0;
             Seek.Value = Math.Max(0, t) / 1000.0;
-            _seeking = false;
+            _clockMovesSeek = false;
             TimeText.Text = Clock(t) + " / " + Clock(len);
         }
         SubtitleMenu.Dim(SubBtn, _mp);
@@ -213,7 +213,7 @@ public sealed partial class PlayerPage : Page
 
     private void Seek_ValueChanged(object sender, RangeBaseValueChangedEventArgs e)
     {
-        if (!_seeking && _mp != null && _mp.IsSeekable) _mp.Time = (long)(e.NewValue * 1000);
+        if (!_clockMovesSeek && _mp != null && _mp.IsSeekable) _mp.Time = (long)(e.NewValue * 1000);
     }
 
     private void Volume_ValueChanged(object sender, RangeBaseValueChangedEventArgs e)
