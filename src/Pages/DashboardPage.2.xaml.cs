@@ -137,7 +137,7 @@ BellList.ItemsSource = _notifs;
         // Any failure here leaves the update banner hidden.
         try
         {
-            var (version, note) = await AppState.Api.GetLatestWindowsVersionAsync();
+            var (version, _) = await AppState.Api.GetLatestWindowsVersionAsync();
             if (string.IsNullOrEmpty(version)) return;
             // Compared with the running version, the one VersionLabel shows.
             if (!AppUpdater.IsNewer(version, AppInfo.Version)) return;
@@ -186,8 +186,7 @@ BellList.ItemsSource = _notifs;
         PlaylistText.Text = p == null
             ? "No active playlist"
             : $"Playlist : {nameLabel}" + (string.IsNullOrEmpty(expiry) ? "" : $"  ·  {expiry}");
-        // ExpiryText carries the player status; the expiry is on PlaylistText.
-        ExpiryText.Text = $"Player : {AppState.StatusLine()}";
+        PlayerStatusText.Text = $"Player : {AppState.StatusLine()}";
 
         // Line 2 - device code and the web app PIN.
         var code = AppState.ShortCode ?? DeviceIdentity.ShortCode();

@@ -77,7 +77,7 @@ public sealed partial class DashboardPage : Page
         var expLine = AppState.PlaylistExpiryLine();
         PlaylistText.Text = p == null ? "No active playlist"
             : "Playlist : " + plLabel + (string.IsNullOrEmpty(expLine) ? "" : "  ·  " + expLine);
-        ExpiryText.Text = "Player : " + AppState.StatusLine();
+        PlayerStatusText.Text = "Player : " + AppState.StatusLine();
 
         // Falls back to the locally derived code when none is held in AppState.
         var code = AppState.ShortCode ?? DeviceIdentity.ShortCode();
