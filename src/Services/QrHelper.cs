@@ -17,10 +17,10 @@ public static class QrHelper
         // codewords damaged, at the cost of a denser symbol than L or M.
         using var data = gen.CreateQrCode(text, QRCodeGenerator.ECCLevel.Q);
         var png = new PngByteQRCode(data);
-        // Dark background and bright modules
+        // Dark modules on a white background
         return png.GetGraphic(pixelsPerModule,
-            new byte[] { 0x0F, 0x11, 0x17, 0xFF },  // dark bg
-            new byte[] { 0xFF, 0xFF, 0xFF, 0xFF },  // white modules
+            new byte[] { 0x0F, 0x11, 0x17, 0xFF },  // dark modules
+            new byte[] { 0xFF, 0xFF, 0xFF, 0xFF },  // white background
             drawQuietZones: true);
     }
 }
